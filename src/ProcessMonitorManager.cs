@@ -154,15 +154,14 @@ namespace ReLauncher
         }
 
         /// <summary>
-        /// Pauses the target by attaching this process as its debugger. Any exception gives false;
-        /// the Win32 return value itself is not checked, so a failed attach still gives true.
+        /// Pauses the target by attaching this process as its debugger. Gives whether the attach
+        /// worked; any exception gives false.
         /// </summary>
         public bool PauseProcess(int processId)
         {
             try
             {
-                DebugActiveProcess(processId);
-                return true;
+                return DebugActiveProcess(processId);
             }
             catch
             {

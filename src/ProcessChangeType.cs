@@ -1,0 +1,8 @@
+namespace ReLauncher
+{
+    internal enum ProcessChangeType
+    {
+        Started,
+        Stopped
+    }
+}
