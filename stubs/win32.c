@@ -97,9 +97,8 @@ static void *new_handle(enum kind kind)
     int i;
     for (i = 0; i < object_count && objects[i]; i++)
         ;
-    if (i == object_count) {
+    if (i == object_count)
         objects = realloc(objects, ++object_count * sizeof *objects);
-    }
     objects[i] = calloc(1, sizeof **objects);
     objects[i]->kind = kind;
     return (void *)(long)((i + 1) * 4);
