@@ -12,10 +12,11 @@ namespace ReLauncher
     {
         
         /// <summary>
-        /// Matches everything up to and including the volume letter folder, such as
-        /// "...2020-01-02UTC...-5\Volumes\C\"; that prefix is replaced by the system drive root.
+        /// Matches everything up to and including the first volume letter folder, such as
+        /// "...2020-01-02UTC...-5\Volumes\C\", so a redirected path in the arguments is not taken
+        /// in; that prefix is replaced by the system drive root.
         /// </summary>
-        private static readonly Regex CapRegex = new Regex(@".*\d{4}-\d{2}-\d{2}UTC.*-\d*\\Volumes\\\w\\", RegexOptions.Compiled);
+        private static readonly Regex CapRegex = new Regex(@".*?\d{4}-\d{2}-\d{2}UTC.*?-\d*\\Volumes\\\w\\", RegexOptions.Compiled);
         static LogWriter LogWriter = LogWriter.Instance;
 
         public static void Start()

@@ -35,6 +35,7 @@ namespace ReLauncher
         private const uint METHOD_BUFFERED = 0;
         private const uint FILE_READ_ACCESS = 0x0001;
         private const uint FILE_WRITE_ACCESS = 0x0002;
+        private const int ERROR_IO_PENDING = 997;
 
         private readonly LogWriter _logManager = LogWriter.Instance;
 
@@ -415,6 +416,7 @@ namespace ReLauncher
             var pClientInfo = IntPtr.Zero;
             var pIndexData = IntPtr.Zero;
             var pOverlap = IntPtr.Zero;
+            var overlapped = new Overlapped();
             // Counted before any work so StopListening's wait includes this thread even if it
             // fails early. Set in finally balances it.
             _resetEvent.Increment();
@@ -425,9 +427,7 @@ namespace ReLauncher
                 if (hDriver == IntPtr.Zero)
                     throw new Exception("Failed to get driver handle. Error: " + new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message);
 
-                var overlapped = new Overlapped();
-                // The overlapped event handle is never closed here, so each activity thread leaves
-                // one event handle behind.
+                // Closed in finally, once the request is complete.
                 overlapped.hEvent = CreateEvent(IntPtr.Zero, true, false, null);
 
                 if (overlapped.hEvent == IntPtr.Zero)
@@ -444,9 +444,11 @@ namespace ReLauncher
                 Marshal.StructureToPtr(overlapped, pOverlap, true);
 
                 uint bytesReturned = 0;
-                // The handle was opened overlapped, so this call may return before the driver
-                // fills the buffer; GetOverlappedResult below waits for completion.
-                if (!DeviceIoControl(hDriver, IOCTL_PROCOBSRV_GET_PROCINFO, pIndexData, Marshal.SizeOf(typeof(UInt32)), pClientInfo, Marshal.SizeOf(typeof(ClientInfo)), ref bytesReturned, pOverlap))
+                // The handle was opened overlapped, so this call may return false with
+                // ERROR_IO_PENDING before the driver fills the buffer; GetOverlappedResult below
+                // waits for completion.
+                if (!DeviceIoControl(hDriver, IOCTL_PROCOBSRV_GET_PROCINFO, pIndexData, Marshal.SizeOf(typeof(UInt32)), pClientInfo, Marshal.SizeOf(typeof(ClientInfo)), ref bytesReturned, pOverlap)
+                    && Marshal.GetLastWin32Error() != ERROR_IO_PENDING)
                     throw new Exception("Failed to submit information request. Error: " + new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()).Message);
 
                 uint numBytesTransferred = 0;
@@ -523,11 +525,10 @@ namespace ReLauncher
             }
             catch (Exception ex)
             {
+                // Logged and not rethrown: this thread has no outer handler, so a rethrow would
+                // end the process.
                 _logManager.WriteDebug("ProcessMonitorManager.Listen exception");
                 _logManager.WriteError(ex);
-                // Rethrown on a thread with no outer handler, so a failure here ends the process
-                // unless something else catches unhandled exceptions.
-                throw;
             }
             finally
             {
@@ -543,6 +544,8 @@ namespace ReLauncher
                     Marshal.FreeHGlobal(pIndexData);
                 if (pOverlap != IntPtr.Zero)
                     Marshal.FreeHGlobal(pOverlap);
+                if (overlapped.hEvent != IntPtr.Zero)
+                    CloseHandle(overlapped.hEvent);
             }
         }
 
@@ -610,6 +613,9 @@ namespace ReLauncher
                     CloseHandle(hDriver);
                 if (pIndexData != IntPtr.Zero)
                     Marshal.FreeHGlobal(pIndexData);
+                if (_activityEvent != IntPtr.Zero)
+                    CloseHandle(_activityEvent);
+                _activityEvent = IntPtr.Zero;
             }
         }
 
@@ -680,7 +686,7 @@ namespace ReLauncher
         /// <param name="bInitialState"></param>
         /// <param name="lpName"></param>
         /// <returns></returns>
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset,
                                                  bool bInitialState, string lpName);
 
@@ -700,7 +706,7 @@ namespace ReLauncher
         /// <param name="bWaitAll"></param>
         /// <param name="dwMilliseconds"></param>
         /// <returns></returns>
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern uint WaitForMultipleObjects(uint nCount, IntPtr[] lpHandles,
                                                           bool bWaitAll, uint dwMilliseconds);
 

@@ -23,6 +23,7 @@
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_IO_PENDING 997
 #define ERROR_SERVICE_ALREADY_RUNNING 1056
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
 
@@ -446,8 +447,9 @@ static int remove_client(const char *in, int in_size)
     return 1;
 }
 
-/* Every request completes at once; with an OVERLAPPED its Internal and InternalHigh get the
- * status and the byte count, which GetOverlappedResult gives back. */
+/* Every request completes at once. One with an OVERLAPPED is still answered as pending
+ * (ERROR_IO_PENDING), as a driver that queues its requests answers; its Internal and
+ * InternalHigh get the status and the byte count, which GetOverlappedResult gives back. */
 int DeviceIoControl(void *device, unsigned code, char *in, int in_size, char *out, int out_size,
                     unsigned *returned, void **overlapped)
 {
@@ -471,6 +473,7 @@ int DeviceIoControl(void *device, unsigned code, char *in, int in_size, char *ou
     if (result && overlapped) {
         overlapped[0] = NULL;
         overlapped[1] = (void *)(long)count;
+        return fail(ERROR_IO_PENDING);
     }
     return result;
 }

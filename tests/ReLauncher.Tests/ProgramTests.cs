@@ -11,8 +11,8 @@ namespace ReLauncher.Tests
     {
         /// <summary>
         /// Runs the program as its users do, with its own TEMP and a setting that names "target",
-        /// then starts copies of a program of that name: from a redirected path, from another
-        /// path, and from the redirected path in another session.
+        /// then starts copies of a program of that name: from a redirected path with a redirected
+        /// document as argument, from another path, and from the redirected path in another session.
         /// </summary>
         [Fact]
         public void ProgramMonitorsAndKillsOnlyARedirectedTargetOfItsSession()
@@ -27,9 +27,11 @@ namespace ReLauncher.Tests
             // Made and started through other programs: under MONO_IOMAP this process would read
             // the backslashes as folders.
             var redirected = temp + @"/D:\Cache\2020-01-02UTC-x-5\Volumes\C\Apps\target";
+            var document = temp + @"/D:\Cache\2020-01-02UTC-x-5\Volumes\C\Docs\a.txt";
             var elsewhere = temp + "/target";
-            foreach (var copy in new[] { redirected, elsewhere })
-                Process.Start("cp", string.Format("/bin/sleep \"{0}\"", copy)).WaitForExit();
+            Process.Start("cp", string.Format("/usr/bin/tail \"{0}\"", redirected)).WaitForExit();
+            Process.Start("cp", string.Format("/bin/sleep \"{0}\"", elsewhere)).WaitForExit();
+            Process.Start("touch", string.Format("\"{0}\"", document)).WaitForExit();
 
             var start = new ProcessStartInfo("mono", Path.Combine(temp, "ReLauncher.exe")) { UseShellExecute = false };
             start.EnvironmentVariables["TEMP"] = temp;
@@ -40,9 +42,9 @@ namespace ReLauncher.Tests
                 Assert.True(TestLog.Until(() => TestLog.Text(logFolder).Contains("ProcessMonitorManager.Listen _clientIndex")));
                 targets = new[]
                 {
-                    Process.Start("env", string.Format("\"{0}\" 30", redirected)),
+                    Process.Start("env", string.Format("\"{0}\" -f \"{1}\"", redirected, document)),
                     Process.Start(elsewhere, "30"),
-                    Process.Start("setsid", string.Format("\"{0}\" 30", redirected))
+                    Process.Start("setsid", string.Format("\"{0}\" -f \"{1}\"", redirected, document))
                 };
 
                 Assert.True(targets[0].WaitForExit(20000));
