@@ -761,13 +761,13 @@ namespace ReLauncher
         #region IOCTL codes
 
         /// <summary>
-        /// Access 3 means read and write, matching the GenericRead and GenericWrite used in
-        /// GetDriverHandle. Method 0 is buffered.
+        /// Read and write access, matching the GenericRead and GenericWrite used in
+        /// GetDriverHandle.
         /// </summary>
-        private static readonly uint IOCTL_PROCOBSRV_ACTIVATE_MONITORING = CTL_CODE(0x00000022, 0x800, 0, 3);
-        private static readonly uint IOCTL_PROCOBSRV_GET_PROCINFO = CTL_CODE(0x00000022, 0x801, 0, 3);
-        private static readonly uint IOCTL_PROCOBSRV_ADD_CLIENT = CTL_CODE(0x00000022, 0x802, 0, 3);
-        private static readonly uint IOCTL_PROCOBSRV_REM_CLIENT = CTL_CODE(0x00000022, 0x803, 0, 3);
+        private static readonly uint IOCTL_PROCOBSRV_ACTIVATE_MONITORING = CTL_CODE(IOCTL_UNKNOWN_BASE, 0x800, METHOD_BUFFERED, FILE_READ_ACCESS | FILE_WRITE_ACCESS);
+        private static readonly uint IOCTL_PROCOBSRV_GET_PROCINFO = CTL_CODE(IOCTL_UNKNOWN_BASE, 0x801, METHOD_BUFFERED, FILE_READ_ACCESS | FILE_WRITE_ACCESS);
+        private static readonly uint IOCTL_PROCOBSRV_ADD_CLIENT = CTL_CODE(IOCTL_UNKNOWN_BASE, 0x802, METHOD_BUFFERED, FILE_READ_ACCESS | FILE_WRITE_ACCESS);
+        private static readonly uint IOCTL_PROCOBSRV_REM_CLIENT = CTL_CODE(IOCTL_UNKNOWN_BASE, 0x803, METHOD_BUFFERED, FILE_READ_ACCESS | FILE_WRITE_ACCESS);
 
         #endregion IOCTL codes
 
