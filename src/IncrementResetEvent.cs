@@ -11,13 +11,12 @@ namespace ReLauncher
     /// </summary>
     class IncrementResetEvent
     {
-        private readonly ManualResetEvent _manualResetEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _manualResetEvent;
 
         private int _count;
 
         public IncrementResetEvent(bool initialState)
         {
-            // Replaces the event made by the field initializer, so initialState decides the start.
             _manualResetEvent = new ManualResetEvent(initialState);
         }
 

@@ -36,7 +36,7 @@ namespace ReLauncher
                 if (!change.Created) return;
                 // Only processes from this session are touched, so other users' programs are never
                 // killed.
-                if (!((long)change.SessionId == mySessionId)) return;
+                if (!(change.SessionId == mySessionId)) return;
                 
                 foreach (string process in Properties.Settings.Default.ReTargetProcesses)
                 {

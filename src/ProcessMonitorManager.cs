@@ -209,10 +209,9 @@ namespace ReLauncher
 
         private void RaiseProcessChangedEvent(ProcessChangedEventArgs e)
         {
-            // Copying the delegate first means a handler removed on another thread between the
-            // null check and the call does not cause a null reference.
-            var handler = ProcessChanged;
-            handler?.Invoke(this, e);
+            // The null-conditional call reads the delegate once, so a handler removed on another
+            // thread between the null check and the call does not cause a null reference.
+            ProcessChanged?.Invoke(this, e);
         }
 
         /// <summary>
@@ -625,10 +624,9 @@ namespace ReLauncher
         /// <returns>a handle from the driver</returns>
         private IntPtr GetDriverHandle()
         {
-            var hDriver = CreateFile(DriverFile,
-                                     FileAccess.GenericRead | FileAccess.GenericWrite,
-                                     FileShare.Read | FileShare.Write, IntPtr.Zero, FileMode.OpenExisting, FileAttributes.Overlapped, IntPtr.Zero);
-            return hDriver;
+            return CreateFile(DriverFile,
+                              FileAccess.GenericRead | FileAccess.GenericWrite,
+                              FileShare.Read | FileShare.Write, IntPtr.Zero, FileMode.OpenExisting, FileAttributes.Overlapped, IntPtr.Zero);
         }
 
         /// <summary>
