@@ -104,9 +104,9 @@ namespace ReLauncher
                 // The file is opened and closed once per entry, which keeps each line on disk even
                 // if the process dies right after.
                 using (FileStream fs = File.Open(file, FileMode.Append, FileAccess.Write))
-                using (StreamWriter m_streamWriter = new StreamWriter(fs))
+                using (StreamWriter streamWriter = new StreamWriter(fs))
                 {
-                    m_streamWriter.WriteLine(string.Format("{0}\t{1}", entry.LogTime, entry.Message));
+                    streamWriter.WriteLine(string.Format("{0}\t{1}", entry.LogTime, entry.Message));
                 }
             }
         }

@@ -199,9 +199,9 @@ namespace ReLauncher
         /// </summary>
         private void AssertRequiredServiceAndDriverState()
         {
-            var odsStatus = ServiceInstaller.GetServiceStatus("brisatec_proc_info");
+            var serviceStatus = ServiceInstaller.GetServiceStatus("brisatec_proc_info");
 
-            if (odsStatus == ServiceState.Stop)
+            if (serviceStatus == ServiceState.Stop)
             {
                 ServiceInstaller.StartService("brisatec_proc_info");
             }
