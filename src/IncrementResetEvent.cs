@@ -1,7 +1,4 @@
-using System.Management;
 using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace ReLauncher
 {

@@ -1,9 +1,5 @@
 using System;
-using System.Diagnostics;
-using System.Management;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using System.IO;
 
 namespace ReLauncher

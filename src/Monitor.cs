@@ -1,8 +1,5 @@
 using System;
-using System.Management;
-using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 using System.IO;
 using System.Diagnostics;
 

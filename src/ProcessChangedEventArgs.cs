@@ -1,8 +1,5 @@
 using System;
-using System.Management;
 using System.Collections.Generic;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace ReLauncher
 {
